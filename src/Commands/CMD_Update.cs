@@ -17,8 +17,8 @@ internal class CMD_Update : VoxCommand
         switch (sub)
         {
             case "check":
-                // force: true checks now, whatever the last check time was.
-                UpdateService.CheckAsync(force: true).GetAwaiter().GetResult();
+                // userInitiated: true reports the outcome on the console and ignores the skip list.
+                UpdateService.CheckAsync(userInitiated: true).GetAwaiter().GetResult();
                 break;
             case "status":
                 // gate receives the reason self-update is off and is printed only when canSelf is
@@ -33,7 +33,7 @@ internal class CMD_Update : VoxCommand
             case "":
                 // 'update' tek başına → güncelleme bulunursa kurar, bulunmazsa bir şey yapmaz
                 if (UpdateService.ReadyExePath == null)
-                    UpdateService.CheckAsync(force: true).GetAwaiter().GetResult();
+                    UpdateService.CheckAsync(userInitiated: true).GetAwaiter().GetResult();
                 if (UpdateService.ReadyExePath != null)
                     UpdateService.ApplyAndRestart();
                 break;
