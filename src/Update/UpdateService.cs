@@ -53,8 +53,10 @@ internal static class UpdateService
     public static bool CanSelfUpdate(out string reason)
     {
         // Only the published executable can swap itself. Under the dotnet host, the process path
-        // names dotnet instead.
-        if (!Path.GetFileNameWithoutExtension(ExePath).Equals("Zalrerel.BotManager", StringComparison.OrdinalIgnoreCase))
+        // names dotnet instead. The name is compared whole: on Linux and macOS it has no extension.
+        var exeName = Path.GetFileName(ExePath);
+        if (!exeName.Equals("Zalrerel.BotManager", StringComparison.OrdinalIgnoreCase) &&
+            !exeName.Equals("Zalrerel.BotManager.exe", StringComparison.OrdinalIgnoreCase))
         { reason = "uygulama 'dotnet' ile çalıştırılıyor (geliştirme ortamı)"; return false; }
         if (Environment.GetEnvironmentVariable("DOTNET_RUNNING_IN_CONTAINER") == "true")
         { reason = "Docker içinde: güncelleme yeni imajla yapılır"; return false; }
