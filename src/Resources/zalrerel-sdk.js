@@ -9,7 +9,7 @@ var __bot = null;
 function __text(args) {
     return Array.prototype.map.call(args, function (a) {
         if (typeof a === 'string') return a;
-        if (a instanceof Error) return a.stack || String(a);
+        if (a instanceof Error) return a.stack ? String(a) + '\n' + a.stack.trim() : String(a);
         try {
             var j = JSON.stringify(a);
             return j === undefined ? String(a) : j;
