@@ -170,9 +170,12 @@ namespace Zalrerel.BotManager.Core
             };
             _sigtermRegistration = PosixSignalRegistration.Create(PosixSignal.SIGTERM, ctx =>
             {
-                // Cancelling the default termination leaves the process to exit through the normal
-                // path.
+                // Cancelling the default termination. At the prompt the main thread is blocked in
+                // Console.ReadLine, so this thread shuts down and exits, as Ctrl+C does; shutting
+                // down before RequestExit keeps a main thread held after stdin closed from racing
+                // it. In headless mode RequestExit releases the main thread, which runs Shutdown.
                 ctx.Cancel = true;
+                if (!CommandProcessor.Headless) { Shutdown(); Environment.Exit(0); }
                 RequestExit();
             });
             // Çoklu çıkış yolları (komut, WaitForShutdown sonrası, ProcessExit) tek seferlik
