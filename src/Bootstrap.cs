@@ -26,6 +26,11 @@ namespace Zalrerel.BotManager.Core
         /// collected, the handler is removed.
         /// </summary>
         private static PosixSignalRegistration? _sigtermRegistration;
+        /// <summary>
+        /// The --headless flag. The signal handlers follow it rather than CommandProcessor.Headless,
+        /// which redirected output also sets while the prompt still reads stdin.
+        /// </summary>
+        private static bool _headless;
 
         /// <summary>
         /// Desteklenen parametreler:
@@ -98,6 +103,7 @@ namespace Zalrerel.BotManager.Core
             // Redirected output switches only the message format; the mode chosen below still
             // follows the --headless flag.
             CommandProcessor.Headless = headless || Console.IsOutputRedirected;
+            _headless = headless;
 
             if (!CommandProcessor.Headless)
             {
@@ -156,10 +162,10 @@ namespace Zalrerel.BotManager.Core
                 // Cancelling stops the runtime from terminating the process on the spot.
                 e.Cancel = true; // çökertme, zarifçe kapat
                 CommandProcessor.WarningMessage("\n[Ctrl+C] Botlar kapatılıyor...");
-                RequestExit();
                 // In headless mode the main thread's wait is released instead, and that thread
-                // runs Shutdown.
-                if (!CommandProcessor.Headless)
+                // runs Shutdown. At the prompt this thread shuts down before RequestExit, as
+                // SIGTERM does, so a main thread held after stdin closed cannot race it.
+                if (!_headless)
                 {
                     // stdin'de Console.ReadLine bloklu; temiz çıkış için
                     Shutdown();
@@ -167,6 +173,7 @@ namespace Zalrerel.BotManager.Core
                     // already ran.
                     Environment.Exit(0);
                 }
+                RequestExit();
             };
             _sigtermRegistration = PosixSignalRegistration.Create(PosixSignal.SIGTERM, ctx =>
             {
@@ -175,7 +182,7 @@ namespace Zalrerel.BotManager.Core
                 // down before RequestExit keeps a main thread held after stdin closed from racing
                 // it. In headless mode RequestExit releases the main thread, which runs Shutdown.
                 ctx.Cancel = true;
-                if (!CommandProcessor.Headless) { Shutdown(); Environment.Exit(0); }
+                if (!_headless) { Shutdown(); Environment.Exit(0); }
                 RequestExit();
             });
             // Çoklu çıkış yolları (komut, WaitForShutdown sonrası, ProcessExit) tek seferlik

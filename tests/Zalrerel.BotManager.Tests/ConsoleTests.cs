@@ -61,6 +61,20 @@ public class ConsoleTests
     }
 
     [Fact]
+    public void Prompt_with_redirected_output_ends_on_Ctrl_C_and_SIGTERM()
+    {
+        // Redirected output without --headless still reads commands from stdin, which stays open.
+        foreach (var signal in new Action<ProgramProcess>[] { p => p.Sigint(), p => p.Sigterm() })
+        {
+            using var prompt = new ProgramProcess(Wait.TempDir(), ["--no-update-check"]);
+            prompt.WaitFor("Version :");
+            signal(prompt);
+            Assert.Equal(0, prompt.WaitForExit(10000));
+            Assert.Contains("Görüşürüz ;)", prompt.Output);
+        }
+    }
+
+    [Fact]
     public void Settings_file_written_when_missing_and_defaults_when_malformed()
     {
         var dir = Wait.TempDir();
