@@ -30,8 +30,12 @@ public sealed class BotEventLoop : IDisposable
     {
         if (_stopped) return false;
         // TryAdd with no timeout fails immediately at 10,000 queued items instead of blocking the
-        // poster.
-        if (!_queue.TryAdd(action))
+        // poster. Dispose may complete the queue after the check above; TryAdd then throws, and
+        // the action is dropped as it would be once stopped.
+        bool added;
+        try { added = _queue.TryAdd(action); }
+        catch (InvalidOperationException) { return false; }
+        if (!added)
         { _onError(new InvalidOperationException("Olay kuyruğu dolu (10000). Bot çok yavaş işliyor; olay atlandı.")); return false; }
         return true;
     }
