@@ -308,7 +308,9 @@ internal static class UpdateService
     /// <summary>Sessiz kurulum: süreç zaten kapanıyor, sadece exe'yi değiştirip çık (headless 'update' komutu).</summary>
     public static void ApplyOnExit()
     {
-        if (ReadyExePath == null || Mode != "auto" || !File.Exists(ReadyExePath)) return;
+        // Any mode: outside auto a package is downloaded only on the user's request, and its status
+        // promised the install on close.
+        if (ReadyExePath == null || !File.Exists(ReadyExePath)) return;
         if (SwapIn())
             CommandProcessor.SuccessMessage($"[Güncelleme] v{ReadyVersion} kuruldu; bir sonraki açılışta etkin. (Sorun olursa: --rollback)");
     }
