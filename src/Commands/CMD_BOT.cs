@@ -252,7 +252,8 @@ internal class CMD_BOT : VoxCommand
                 CommandProcessor.InfoMessage($"[{n}] Bugün log yok.");
             else
                 foreach (var line in tail) CommandProcessor.PlainMessage(line);
-        }, onlyLoaded: false);
+            // "all" takes every loaded bot, running or not; a single name need not be loaded.
+        }, onlyLoaded: string.Equals(name, "all", StringComparison.OrdinalIgnoreCase));
     }
 
     private static void Watch(string? name, bool on)
