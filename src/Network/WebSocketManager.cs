@@ -175,7 +175,9 @@ namespace Zalrerel.BotManager.Core.Network
                 WebSocketReceiveResult result;
                 do
                 {
-                    result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), ct);
+                    // Not cancelled by ct: cancelling a pending receive aborts the socket, which
+                    // would cut StopAsync's close handshake. StopAsync's close ends this receive.
+                    result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
                     if (result.MessageType == WebSocketMessageType.Close)
                     {
                         var status = ws.CloseStatus;
