@@ -69,7 +69,7 @@ public sealed class StateStore : IDisposable
     public string? GetJson(string file, string key)
     {
         if (!_files.TryGetValue(Sanitize(file), out var obj)) return null;
-        return obj.TryGetValue(key, out var tok) ? tok.ToString(Formatting.None) : null;
+        lock (obj) return obj.TryGetValue(key, out var tok) ? tok.ToString(Formatting.None) : null;
     }
 
     public void SetJson(string file, string key, string? json, bool persist)
@@ -133,6 +133,10 @@ public sealed class StateStore : IDisposable
             lock (obj) text = obj.ToString(Formatting.Indented);
             lock (_ioLock)
             {
+                // A DeleteFile since the lookup above has removed this object; writing it would
+                // bring the deleted state back. A file set again since then is saved next time.
+                if (!_files.TryGetValue(file, out var current) || current != obj)
+                { if (current != null) _dirty[file] = true; return false; }
                 var path = Path.Combine(_dir, file + ".json");
                 var tmp = path + ".tmp";
                 // The file is written to .tmp and then moved over the target, so the .json is
