@@ -152,6 +152,8 @@ internal sealed class BotRuntime : IBotHost, IDisposable
         Status = BotStatus.Starting;
         Logger.Info("API login deneniyor...");
 
+        // A failed login before this one left its ApiManager here.
+        _api?.Dispose();
         _api = new ApiManager();
         if (!await _api.LoginBotAsync(Credentials.ApiKey, Credentials.BotToken, _cts.Token))
         {
@@ -194,9 +196,10 @@ internal sealed class BotRuntime : IBotHost, IDisposable
         _ws.Fatal += msg =>
         {
             // StopAsync keeps the Failed status, so the registry reloads this bot on the next
-            // start.
-            Fail(msg);
+            // start. It runs first, so it still sees the bot active and logs out; the Failed
+            // status is set before it passes its first wait.
             _ = StopAsync();
+            Fail(msg);
         };
 
         StartedAt = DateTime.Now;
