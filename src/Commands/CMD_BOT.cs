@@ -241,6 +241,7 @@ internal class CMD_BOT : VoxCommand
 
     private static void Logs(string? name, int lines)
     {
+        // "all" takes every loaded bot, running or not; a single name need not be loaded.
         WithNames(name, n =>
         {
             var b = BotRegistry.Get(n);
@@ -252,7 +253,6 @@ internal class CMD_BOT : VoxCommand
                 CommandProcessor.InfoMessage($"[{n}] Bugün log yok.");
             else
                 foreach (var line in tail) CommandProcessor.PlainMessage(line);
-            // "all" takes every loaded bot, running or not; a single name need not be loaded.
         }, onlyLoaded: string.Equals(name, "all", StringComparison.OrdinalIgnoreCase));
     }
 
