@@ -2,14 +2,13 @@ using System.Collections.Concurrent;
 
 namespace Zalrerel.BotManager.Core.Runtime;
 
-
 public sealed class BotEventLoop : IDisposable
 {
     private readonly BlockingCollection<Action> _queue = new(new ConcurrentQueue<Action>(), boundedCapacity: 10_000);
     private readonly ConcurrentDictionary<int, Timer> _timers = new();
     private readonly Thread _thread;
     private readonly Action<Exception> _onError;
-    private int _timerSeq;                       
+    private int _timerSeq;
 
     private volatile bool _stopped;
     public BotEventLoop(string name, Action<Exception> onError)
@@ -23,7 +22,6 @@ public sealed class BotEventLoop : IDisposable
     // Zaten döngü thread'indeyken gerçek kuyrukla bekleyip kendi kendini kilitlemektense satır içi çalıştırıyoruz.
     public bool IsOnLoopThread => ReferenceEquals(Thread.CurrentThread, _thread);
 
-    
     public int PendingCount => _queue.Count;
 
     public bool Post(Action action)

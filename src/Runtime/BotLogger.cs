@@ -2,7 +2,6 @@ using Zalrerel.BotManager.Core.Helpers;
 
 namespace Zalrerel.BotManager.Core.Runtime;
 
-
 public sealed class BotLogger
 {
     private readonly string _botName;

@@ -10,7 +10,6 @@ using Zalrerel.BotManager.Libs;
 
 namespace Zalrerel.BotManager.Core.Update;
 
-
 internal static class UpdateService
 {
     private static readonly SemaphoreSlim _gate = new(1, 1);
@@ -19,7 +18,7 @@ internal static class UpdateService
     private static bool _headless;
 
     public static ReleaseManifest? Available { get; private set; }
-    public static string? ReadyExePath { get; private set; }   
+    public static string? ReadyExePath { get; private set; }
     public static string? ReadyVersion { get; private set; }
     public static string LastStatus { get; private set; } = "Henüz kontrol edilmedi.";
     public static DateTime? LastCheck { get; private set; }
@@ -74,7 +73,6 @@ internal static class UpdateService
         catch { reason = $"'{ExeDir}' klasörüne yazılamıyor"; return false; }
         reason = ""; return true;
     }
-
 
     public static async Task<bool> CheckAsync(bool userInitiated)
     {
