@@ -18,15 +18,15 @@ public sealed class VoxBotEngine
 
     public VoxBotEngine(IBotHost host)
     {
-        var sb = AppSettings.Current.Sandbox;
+        var sandbox = AppSettings.Current.Sandbox;
         _engine = new Engine(o =>
         {
             // Settings below these floors are raised to them. A TimeoutMs of 0 still gives 100 ms,
             // and a MemoryLimitMb of 4 gives 16 MB (16 * 1024 * 1024 bytes).
-            o.TimeoutInterval(TimeSpan.FromMilliseconds(Math.Max(100, sb.TimeoutMs)));
-            o.LimitMemory(Math.Max(16, sb.MemoryLimitMb) * 1024L * 1024L);
-            o.MaxStatements(Math.Max(10000, sb.MaxStatements));
-            o.LimitRecursion(Math.Max(32, sb.RecursionLimit));
+            o.TimeoutInterval(TimeSpan.FromMilliseconds(Math.Max(100, sandbox.TimeoutMs)));
+            o.LimitMemory(Math.Max(16, sandbox.MemoryLimitMb) * 1024L * 1024L);
+            o.MaxStatements(Math.Max(10000, sandbox.MaxStatements));
+            o.LimitRecursion(Math.Max(32, sandbox.RecursionLimit));
             o.Strict(false);
             // CLR exceptions thrown inside host callbacks become JS errors that scripts can catch.
             o.CatchClrExceptions(_ => true);

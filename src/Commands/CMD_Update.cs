@@ -21,14 +21,13 @@ internal class CMD_Update : VoxCommand
                 UpdateService.CheckAsync(userInitiated: true).GetAwaiter().GetResult();
                 break;
             case "status":
-                // gate receives the reason self-update is off and is printed only when canSelf is
-                // false.
-                var canSelf = UpdateService.CanSelfUpdate(out var gate);
+                // reason says why self-update is off and is printed only when canSelf is false.
+                var canSelf = UpdateService.CanSelfUpdate(out var reason);
                 CommandProcessor.InfoMessage(
                     $"Sürüm: {Config.VERSION} ({UpdateService.CurrentRid()}) | mod: {AppSettings.Current.Update.Mode}");
                 CommandProcessor.InfoMessage("Durum: " + UpdateService.LastStatus +
                                              (UpdateService.LastCheck is { } c ? $" (son kontrol {c:HH:mm})" : ""));
-                if (!canSelf) CommandProcessor.WarningMessage("Otomatik kurulum kapalı: " + gate + ".");
+                if (!canSelf) CommandProcessor.WarningMessage("Otomatik kurulum kapalı: " + reason + ".");
                 break;
             case "":
                 // 'update' tek başına → güncelleme bulunursa kurar, bulunmazsa bir şey yapmaz

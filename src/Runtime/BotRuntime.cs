@@ -98,13 +98,13 @@ internal sealed class BotRuntime : IBotHost, IDisposable
         {
             // The engine is created and loaded on the loop's thread, where all later IBotHost
             // calls also arrive; loading has 30 seconds.
-            var commandsJson = _loop.Invoke(() =>
+            var infoJson = _loop.Invoke(() =>
             {
                 _engine = new VoxBotEngine(this);
                 return _engine.LoadBot(source, Path.GetFileName(ScriptPath));
             }, TimeSpan.FromSeconds(30));
             // A null result falls back to default info rather than failing the load.
-            Info = JsonConvert.DeserializeObject<BotInfo>(commandsJson) ?? new BotInfo();
+            Info = JsonConvert.DeserializeObject<BotInfo>(infoJson) ?? new BotInfo();
         }
         catch (Exception ex)
         {

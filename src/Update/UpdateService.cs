@@ -23,8 +23,8 @@ internal static class UpdateService
     public static string LastStatus { get; private set; } = "Henüz kontrol edilmedi.";
     public static DateTime? LastCheck { get; private set; }
 
-    private static UpdateSettings S => AppSettings.Current.Update;
-    private static string Mode => (S.Mode ?? "auto").Trim().ToLowerInvariant();
+    private static UpdateSettings Settings => AppSettings.Current.Update;
+    private static string Mode => (Settings.Mode ?? "auto").Trim().ToLowerInvariant();
     private static string ExePath => Environment.ProcessPath ?? "";
     private static string ExeDir => Path.GetDirectoryName(ExePath) ?? AppContext.BaseDirectory;
     private static string UpdatesDir => Path.Combine(ExeDir, "updates");
@@ -40,7 +40,7 @@ internal static class UpdateService
 
         // The interval is floored at one hour, so 0 or a negative setting still checks hourly. The
         // first check runs 5 s after start.
-        var interval = TimeSpan.FromHours(Math.Max(1, S.CheckIntervalHours));
+        var interval = TimeSpan.FromHours(Math.Max(1, Settings.CheckIntervalHours));
         _checkTimer = new Timer(_ => _ = CheckAsync(userInitiated: false), null, TimeSpan.FromSeconds(5), interval);
         // Checked once a minute against ApplyAt.
         if (headless)   // GUI'de kurma, kapanışta ApplyOnExit ile yapılır
@@ -134,7 +134,7 @@ internal static class UpdateService
     /// <summary>version.json'ı indirir ve imzayı doğrular. İmzası tutmayan manifest ASLA kullanılmaz.</summary>
     private static async Task<ReleaseManifest?> FetchVerifiedManifestAsync()
     {
-        var url = S.ManifestUrl;
+        var url = Settings.ManifestUrl;
         if (string.IsNullOrWhiteSpace(url)) { LastStatus = "ManifestUrl boş."; return null; }
         using var http = NewClient(TimeSpan.FromSeconds(15));
 
@@ -222,10 +222,10 @@ internal static class UpdateService
         ReadyExePath = extracted;   // dezip edilmiş dosya (nokta.exe.new)
         ReadyVersion = m.Version;
         LastStatus = _headless && Mode == "auto"
-            ? $"v{m.Version} hazır; {(S.ApplyAt == "now" ? "hemen" : S.ApplyAt + "'te")} kurulacak."
+            ? $"v{m.Version} hazır; {(Settings.ApplyAt == "now" ? "hemen" : Settings.ApplyAt + "'te")} kurulacak."
             : $"v{m.Version} hazır; uygulama kapanınca kurulacak (hemen kurmak için: update).";
         CommandProcessor.SuccessMessage("[Güncelleme] " + LastStatus);
-        if (_headless && Mode == "auto" && S.ApplyAt == "now") _ = Task.Run(TryScheduledApply);
+        if (_headless && Mode == "auto" && Settings.ApplyAt == "now") _ = Task.Run(TryScheduledApply);
         return true;
     }
 
@@ -356,7 +356,7 @@ internal static class UpdateService
         if (ReadyExePath == null || Mode != "auto") return;
         // ApplyAt is compared as a local 24-hour "HH:mm" string, e.g. "04:30". Any other format
         // never matches, and only "now" applies without a time match.
-        if (S.ApplyAt != "now" && DateTime.Now.ToString("HH:mm") != S.ApplyAt) return;
+        if (Settings.ApplyAt != "now" && DateTime.Now.ToString("HH:mm") != Settings.ApplyAt) return;
         ApplyAndRestart();
     }
     static void RestartBots(List<string> bots)
