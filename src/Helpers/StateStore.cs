@@ -38,8 +38,7 @@ public sealed class StateStore : IDisposable
         {
             try
             {
-                var obj = JObject.Parse(File.ReadAllText(f));
-                _files[Path.GetFileNameWithoutExtension(f)] = obj;
+                _files[Path.GetFileNameWithoutExtension(f)] = JObject.Parse(File.ReadAllText(f));
             }
             catch (Exception ex)
             {

@@ -31,7 +31,7 @@ internal static class BotRegistry
         var dir = AppSettings.Current.BotsDirectory;
         // Script files whose names start with '_' are never offered as bots.
         return Directory.Exists(dir)
-            ? Directory.GetFiles(dir, "*.js").Select(Path.GetFileNameWithoutExtension).Where(n => n != null && !n!.StartsWith('_')).Select(n => n!).OrderBy(n => n, StringComparer.OrdinalIgnoreCase)
+            ? Directory.GetFiles(dir, "*.js").Select(Path.GetFileNameWithoutExtension).Where(n => n != null && !n.StartsWith('_')).Select(n => n!).OrderBy(n => n, StringComparer.OrdinalIgnoreCase)
             : [];
     }
 

@@ -16,8 +16,7 @@ namespace Zalrerel.BotManager.Libs
 
         public static AppSettings Load()
         {
-            string dir = AppContext.BaseDirectory;
-            string path = Path.Combine(dir, FileName);
+            string path = Path.Combine(AppContext.BaseDirectory, FileName);
             // Falls back to a path relative to the working directory when the file is not next to
             // the executable.
             if (!File.Exists(path)) path = FileName; // cwd'den de bak
