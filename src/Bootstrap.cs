@@ -109,7 +109,7 @@ namespace Zalrerel.BotManager.Core
             {
                 // Title and Clear can throw when no real console is attached; this is cosmetic, so
                 // the failure is ignored.
-                try { Console.Title = "Zalrerel Bot Manager " + Config.VERSION; Console.Clear(); } catch { }
+                try { Console.Title = Config.APPNAME + " " + Config.VERSION; Console.Clear(); } catch { }
             }
 
             // Load also sets AppSettings.Current, so it has to run before anything reads settings.
@@ -139,7 +139,7 @@ namespace Zalrerel.BotManager.Core
                 // Headless mode with no bots still waits for a signal rather than exiting.
                 if (preload.Count == 0)
                     CommandProcessor.WarningMessage("--headless ile en az bir --bot verilmeli.");
-                CommandProcessor.InfoMessage($"Zalrerel Bot Manager {Config.VERSION} konsolsuz modda çalışıyor. Durdurmak için Ctrl+C / SIGTERM.");
+                CommandProcessor.InfoMessage($"{Config.APPNAME} {Config.VERSION} konsolsuz modda çalışıyor. Durdurmak için Ctrl+C / SIGTERM.");
                 WaitForShutdown();
             }
             else

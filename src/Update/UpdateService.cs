@@ -375,7 +375,7 @@ internal static class UpdateService
             // Writing the file is the signal the old process waits for; its content is the
             // version.
             File.WriteAllText(path, Config.VERSION_NUMBER);
-            CommandProcessor.SuccessMessage($"[Güncelleme] Zalrerel Bot Manager {Config.VERSION} sürümüne güncellendi.");
+            CommandProcessor.SuccessMessage($"[Güncelleme] {Config.APPNAME} {Config.VERSION} sürümüne güncellendi.");
         }
         catch { }   // eski süreç beklemeyi zaman aşımıyla bırakır
     }
