@@ -162,32 +162,36 @@ namespace Zalrerel.BotManager.Core
                 // Cancelling stops the runtime from terminating the process on the spot.
                 e.Cancel = true; // çökertme, zarifçe kapat
                 CommandProcessor.WarningMessage("\n[Ctrl+C] Botlar kapatılıyor...");
-                // In headless mode the main thread's wait is released instead, and that thread
-                // runs Shutdown. At the prompt this thread shuts down before RequestExit, as
-                // SIGTERM does, so a main thread held after stdin closed cannot race it.
-                if (!_headless)
-                {
-                    // stdin'de Console.ReadLine bloklu; temiz çıkış için
-                    Shutdown();
-                    // Exit raises ProcessExit; its Shutdown call returns early because this one
-                    // already ran.
-                    Environment.Exit(0);
-                }
-                RequestExit();
+                ShutdownOnSignal();
             };
             _sigtermRegistration = PosixSignalRegistration.Create(PosixSignal.SIGTERM, ctx =>
             {
-                // Cancelling the default termination. At the prompt the main thread is blocked in
-                // Console.ReadLine, so this thread shuts down and exits, as Ctrl+C does; shutting
-                // down before RequestExit keeps a main thread held after stdin closed from racing
-                // it. In headless mode RequestExit releases the main thread, which runs Shutdown.
+                // Cancelling the default termination; the rest goes as for Ctrl+C.
                 ctx.Cancel = true;
-                if (!_headless) { Shutdown(); Environment.Exit(0); }
-                RequestExit();
+                ShutdownOnSignal();
             });
             // Çoklu çıkış yolları (komut, WaitForShutdown sonrası, ProcessExit) tek seferlik
             // cleanup'tan geçer — çift dispose/boşta tik dertlerini önler.
             AppDomain.CurrentDomain.ProcessExit += (_, _) => Shutdown();
+        }
+
+        /// <summary>
+        /// Shared by Ctrl+C and SIGTERM. At the prompt the main thread is blocked in
+        /// Console.ReadLine, so this thread shuts down before RequestExit, and a main thread held
+        /// after stdin closed cannot race it. In headless mode the main thread's wait is released
+        /// instead, and that thread runs Shutdown.
+        /// </summary>
+        private static void ShutdownOnSignal()
+        {
+            if (!_headless)
+            {
+                // stdin'de Console.ReadLine bloklu; temiz çıkış için
+                Shutdown();
+                // Exit raises ProcessExit; its Shutdown call returns early because this one
+                // already ran.
+                Environment.Exit(0);
+            }
+            RequestExit();
         }
 
         internal static void RequestExit()
